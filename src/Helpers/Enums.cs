@@ -1,0 +1,16 @@
+namespace LanvaTor.Helpers
+{
+    public class Enums
+    {
+        public enum DialogResult
+        {
+            None,
+            Ok,
+            Cancel,
+            Error
+        }
+
+
+    }
+
+}

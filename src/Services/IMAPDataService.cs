@@ -1,0 +1,17 @@
+using Avalonia;
+using Aspose.Email.Imap;
+using Aspose.Email;
+using LanvaTor.Models;
+
+namespace LanvaTor.Services
+{
+    /// <summary>
+    /// Holds no state and has no members beyond the constructor.
+    /// </summary>
+    public class IMAPDataService : IIMAPDataService
+    {
+        public IMAPDataService()
+        {
+        }
+    }
+}
