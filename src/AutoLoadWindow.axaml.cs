@@ -17,9 +17,17 @@ namespace LanvaTor
     {
         private MainViewModel MainViewModel { get; set; }
 
-        public AutoLoadWindow(MainViewModel mainViewModel)
+        /// <summary>
+        /// The XAML compiler needs a parameterless constructor when bindings are compiled; the
+        /// program opens the window through the one below.
+        /// </summary>
+        public AutoLoadWindow()
         {
             InitializeComponent();
+        }
+
+        public AutoLoadWindow(MainViewModel mainViewModel) : this()
+        {
             MainViewModel = mainViewModel;
         }
 

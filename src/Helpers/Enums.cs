@@ -1,16 +1,10 @@
-namespace LanvaTor.Helpers
+namespace LanvaTor.Helpers.Enums
 {
-    public class Enums
+    public enum DialogResult
     {
-        public enum DialogResult
-        {
-            None,
-            Ok,
-            Cancel,
-            Error
-        }
-
-
+        None,
+        Ok,
+        Cancel,
+        Error
     }
-
 }

@@ -432,6 +432,83 @@ namespace LanvaTor.Helpers
             return await BuildHtmlAsync(message).ConfigureAwait(false);
         }
 
+        /// <summary>
+        /// Renders HTML to PDF with the wkhtmltopdf program: the path given, else the one found on
+        /// PATH, else one of the Windows install folders that IsWkhtmltopdfAvailable lists.
+        /// </summary>
+        private sealed class WkhtmltopdfPdfRenderer
+        {
+            public string WkhtmltopdfPath { get; }
+
+            public WkhtmltopdfPdfRenderer(string? wkhtmltopdfPath)
+            {
+                WkhtmltopdfPath = wkhtmltopdfPath
+                    ?? (CanFindOnPath(OperatingSystem.IsWindows() ? "wkhtmltopdf.exe" : "wkhtmltopdf", out var found) ? found : string.Empty);
+            }
+
+            public async Task RenderHtmlToPdfAsync(string html, Stream outputStream, string? outputLabel, CancellationToken cancellationToken)
+            {
+                var tempPdf = Path.Combine(Path.GetTempPath(), $"md_pdf_{Guid.NewGuid():N}.pdf");
+                try
+                {
+                    await RenderHtmlToPdfAsync(html, tempPdf, cancellationToken, outputLabel ?? "(stream)").ConfigureAwait(false);
+                    await using var pdf = File.OpenRead(tempPdf);
+                    await pdf.CopyToAsync(outputStream, cancellationToken).ConfigureAwait(false);
+                }
+                finally
+                {
+                    try { File.Delete(tempPdf); } catch { }
+                }
+            }
+
+            public Task RenderHtmlToPdfAsync(string html, string outputPdfPath, CancellationToken cancellationToken) =>
+                RenderHtmlToPdfAsync(html, outputPdfPath, cancellationToken, outputPdfPath);
+
+            private async Task RenderHtmlToPdfAsync(string html, string outputPdfPath, CancellationToken cancellationToken, string outputLabel)
+            {
+                // The Windows folders are tried only after this renderer has been built, because
+                // IsWkhtmltopdfAvailable asks the shared renderer first.
+                if (!IsWkhtmltopdfAvailable(out var exe))
+                    throw new InvalidOperationException($"Cannot write PDF '{outputLabel}': wkhtmltopdf was not found.");
+
+                var tempHtml = Path.Combine(Path.GetTempPath(), $"md_pdf_{Guid.NewGuid():N}.html");
+                try
+                {
+                    await File.WriteAllTextAsync(tempHtml, html, Encoding.UTF8, cancellationToken).ConfigureAwait(false);
+                    var start = new ProcessStartInfo(exe)
+                    {
+                        RedirectStandardError = true,
+                        RedirectStandardOutput = true,
+                        UseShellExecute = false,
+                        CreateNoWindow = true
+                    };
+                    foreach (var arg in new[] { "--quiet", "--encoding", "utf-8", "--disable-javascript", "--disable-local-file-access", tempHtml, outputPdfPath })
+                        start.ArgumentList.Add(arg);
+
+                    using var process = Process.Start(start)!;
+                    var errors = process.StandardError.ReadToEndAsync(cancellationToken);
+                    await process.StandardOutput.ReadToEndAsync(cancellationToken).ConfigureAwait(false);
+                    try
+                    {
+                        await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        process.Kill(true);
+                        throw;
+                    }
+                    // wkhtmltopdf can end with code 1 after a page resource failed to load but the
+                    // PDF was still written, so the written file decides.
+                    if (!File.Exists(outputPdfPath) || new FileInfo(outputPdfPath).Length == 0)
+                        throw new InvalidOperationException($"wkhtmltopdf failed to write PDF '{outputLabel}' (exit code {process.ExitCode}): {(await errors).Trim()}");
+                }
+                finally
+                {
+                    try { File.Delete(tempHtml); } catch { }
+                }
+            }
+        }
+
         private static string StripBomAndLeadingWhitespace(string html)
         {
             // Strips the BOM first because TrimStart() alone would not remove U+FEFF.

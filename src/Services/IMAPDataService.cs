@@ -1,5 +1,4 @@
 using Avalonia;
-using Aspose.Email.Imap;
 using Aspose.Email;
 using LanvaTor.Models;
 

@@ -6,7 +6,6 @@ using System.IO;
 using Aspose.Email.Storage.Pst;
 using Aspose.Email;
 using Aspose.Email.Mapi;
-using Aspose.Email.Imap;
 using Avalonia;
 using LanvaTor.Models;
 

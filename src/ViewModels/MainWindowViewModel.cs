@@ -4,7 +4,6 @@ using LanvaTor.Helpers;
 using LanvaTor.Models;
 using LanvaTor.Services;
 using TreeksLicensingLibrary2;
-using static LanvaTor.Helpers.EventsHandler;
 
 namespace LanvaTor.ViewModels
 {

@@ -9,11 +9,6 @@ namespace LanvaTor.Views;
 
 public partial class MainView : UserControl
 {
-    public MainView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// All bindings resolve against the row's DataContext, so each message item must expose these
     /// property names.
@@ -41,7 +36,7 @@ public partial class MainView : UserControl
         // The radius of 21 is half the 42 width and height, which makes the border a full circle;
         // change them together.
         Grid.SetColumn(avatar, 0);
-        avatar.Bind(Border.BackgroundProperty, new Binding("AvatarBrush"));
+        avatar.Bind(Border.BackgroundProperty, new Binding("RandomColor"));
         var initials = new TextBlock
         {
             FontWeight = FontWeight.SemiBold,
@@ -63,7 +58,7 @@ public partial class MainView : UserControl
 
         var sender = new TextBlock { Opacity = 0.9 };
         sender.Classes.Add("NoWrapEllipses");
-        sender.Bind(TextBlock.TextProperty, new Binding("Sender"));
+        sender.Bind(TextBlock.TextProperty, new Binding("SenderName"));
         // The binding negates IsRead, so the converter receives true for unread mail and the
         // sender shows in its emphasised weight.
         sender.Bind(TextBlock.FontWeightProperty, new Binding("!IsRead") { Converter = fontWeightConverter });
@@ -78,7 +73,7 @@ public partial class MainView : UserControl
 
         var preview = new TextBlock { FontSize = 12, Opacity = 0.65 };
         preview.Classes.Add("NoWrapEllipses");
-        preview.Bind(TextBlock.TextProperty, new Binding("Preview"));
+        preview.Bind(TextBlock.TextProperty, new Binding("TrimmedBody"));
         details.Children.Add(preview);
 
         row.Children.Add(details);
@@ -99,7 +94,7 @@ public partial class MainView : UserControl
             Opacity = 0.7
         };
         // When hidden, the icon takes no space in the StackPanel, so the date and size move up.
-        attachmentIcon.Bind(Visual.IsVisibleProperty, new Binding("HasAttachments"));
+        attachmentIcon.Bind(Visual.IsVisibleProperty, new Binding("HasAttachment"));
         meta.Children.Add(attachmentIcon);
 
         var date = new TextBlock
@@ -108,7 +103,7 @@ public partial class MainView : UserControl
             Opacity = 0.65,
             HorizontalAlignment = HorizontalAlignment.Right
         };
-        date.Bind(TextBlock.TextProperty, new Binding("DateText"));
+        date.Bind(TextBlock.TextProperty, new Binding("Date"));
         meta.Children.Add(date);
 
         var size = new TextBlock

@@ -11,8 +11,6 @@ using Avalonia.Media.Immutable;
 using System;
 using LanvaTor.Models;
 using LanvaTor.Services;
-using TreeksBackend;
-using TreeksGUI;
 using TreeksLicensingLibrary2;
 using Avalonia.Threading;
 
@@ -44,7 +42,7 @@ public partial class MainView : UserControl
             Margin = new Thickness(0, 0, 8, 0)
         };
         Grid.SetColumn(fileIcon, 0);
-        fileIcon.Bind(PathIcon.DataProperty, new Binding("FileName")
+        fileIcon.Bind(PathIcon.DataProperty, new Binding("Name")
         {
             Converter = this.FindResource("FileNameToIconConverter") as IValueConverter
         });
@@ -64,7 +62,7 @@ public partial class MainView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis,
             MaxWidth = 150
         };
-        nameText.Bind(TextBlock.TextProperty, new Binding("FileName"));
+        nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
         infoPanel.Children.Add(nameText);
 
         var sizeText = new TextBlock

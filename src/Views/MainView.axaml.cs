@@ -4,6 +4,7 @@ using Aspose.Email.Storage;
 using Aspose.Email.Storage.Mbox;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media.Imaging;
@@ -36,6 +37,10 @@ public partial class MainView : UserControl
     public MainView()
     {
         InitializeComponent();
+        FolderTree.ItemTemplate = new FuncTreeDataTemplate<TreeNode>((node, scope) => BuildFolderItem(), node => node.Nodes);
+        ListView.ItemTemplate = new FuncDataTemplate<MessageInfo>((message, scope) => BuildMessageRow());
+        AttachmentList.ItemTemplate = AttachmentCardTemplate;
+        AttachmentList.ItemsPanel = new FuncTemplate<Panel>(BuildItemsPanel);
         // The trial flag is read on Loaded rather than in the constructor because VisualRoot is
         // not set until the control is attached to a window. If the root is not a MainWindow, the
         // view keeps trial mode on.

@@ -16,7 +16,7 @@ namespace LanvaTor.Views {
             panel.Children.Add(icon);
             icon.Bind(PathIcon.DataProperty, new Binding("Icon"));
             icon.Width = 16d;
-            icon.Bind(Visual.IsVisibleProperty, new Binding("HasIcon"));
+            icon.Bind(Visual.IsVisibleProperty, new Binding("IsIconVisible"));
 
             var name = new TextBlock();
             panel.Children.Add(name);
@@ -25,11 +25,11 @@ namespace LanvaTor.Views {
 
             var detail = new TextBlock();
             panel.Children.Add(detail);
-            detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+            detail.Bind(TextBlock.TextProperty, new Binding("Count"));
             detail.Opacity = 0.6;
             detail.FontSize = 12d;
             detail.VerticalAlignment = VerticalAlignment.Center;
-            detail.Bind(Visual.IsVisibleProperty, new Binding("HasDetail"));
+            detail.Bind(Visual.IsVisibleProperty, new Binding("IsCountVisible"));
 
             return panel;
         }

@@ -1,0 +1,9 @@
+namespace LanvaTor.Services
+{
+    /// <summary>
+    /// The IMAP data service's contract; it has no members yet.
+    /// </summary>
+    public interface IIMAPDataService
+    {
+    }
+}
