@@ -35,16 +35,16 @@ namespace LanvaTor
         {
             // Auto-load looks only in the Thunderbird folder under roaming AppData. Otherwise the
             // user is asked to browse or choose MBOX.
-            var path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\Thunderbird\\";
+            var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Thunderbird") + Path.DirectorySeparatorChar;
             if (Directory.Exists(path))
             {
                 using(StreamReader sr = new StreamReader(path + "profiles.ini"))
                 {
                     sr.ReadLine();
                     // Skips the first line of profiles.ini and takes the second as
-                    // "Default=<relative path>", turning forward slashes into backslashes so it
-                    // can be appended to the Windows path.
-                    string profile = sr.ReadLine()!.Replace("Default=", "").Replace("/", "\\");
+                    // "Default=<relative path>", turning forward slashes into the platform's
+                    // separator so it can be appended to the path.
+                    string profile = sr.ReadLine()!.Replace("Default=", "").Replace('/', Path.DirectorySeparatorChar);
                     path += profile;
                 }
 
@@ -54,7 +54,7 @@ namespace LanvaTor
                 {
                     if (dir.EndsWith(".default", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        path = path + @"\" + Path.GetFileName(dir   );
+                        path = Path.Combine(path, Path.GetFileName(dir   ));
                         break;
                     }
                 }

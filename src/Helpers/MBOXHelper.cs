@@ -200,9 +200,8 @@ namespace LanvaTor.Helpers
             try
             {
                
-                // Apple Mail keeps the message data in a file named "mbox" inside the bundle; the
-                // backslash ties this path to Windows separators.
-                string MboxPath = folder.FullName + "\\mbox";
+                // Apple Mail keeps the message data in a file named "mbox" inside the bundle.
+                string MboxPath = Path.Combine(folder.FullName, "mbox");
 
                 // "Work.partial.mbox" becomes "Work"; the key is also used to find a sibling
                 // folder of nested bundles.
@@ -216,9 +215,9 @@ namespace LanvaTor.Helpers
 
                 // Nested mailboxes live in a sibling directory named after the key, next to the
                 // bundle rather than inside it, e.g. "Work.mbox" and "Work/Child.mbox".
-                if (Directory.Exists(folder.Parent.FullName + "\\" + key))
+                if (Directory.Exists(Path.Combine(folder.Parent.FullName, key)))
                 {
-                    var directory = new DirectoryInfo(folder.Parent.FullName + "\\" + key);
+                    var directory = new DirectoryInfo(Path.Combine(folder.Parent.FullName, key));
                     foreach (var dir in directory.EnumerateDirectories())
                     {
                         if (dir.FullName.EndsWith(".mbox") || dir.FullName.EndsWith(".Mbox"))

@@ -111,9 +111,10 @@ namespace LanvaTor.ViewModels
             });
         }
         /// <summary>
-        /// Builds the folder tree into Nodes, selects a start folder, loads the first page and only
-        /// then loads counts, so messages appear before the slower count pass finishes. Any failure
-        /// after the tree is built leaves HasCountLoaded false.
+        /// Builds the folder tree into Nodes, selects a start folder, whose first page the folder
+        /// tree bound to SelectedNode then loads, and only then loads counts, so messages appear
+        /// before the slower count pass finishes. Any failure after the tree is built leaves
+        /// HasCountLoaded false.
         /// </summary>
         public async Task PopulateTree(string mailboxPath, string loadType)
         {
@@ -136,7 +137,6 @@ namespace LanvaTor.ViewModels
                     {
                         SelectedNode = Nodes[0].Nodes.FirstOrDefault(n => n.Name.Equals("Inbox", StringComparison.OrdinalIgnoreCase)) ?? Nodes[0].Nodes[0];
                     }
-                    await LoadMoreCommand(SelectedNode);
                     await MBOXHelper.LoadCountAsync(Nodes[0]);
                     HasCountLoaded = true;
                 }

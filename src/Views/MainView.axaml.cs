@@ -495,6 +495,8 @@ public partial class MainView : UserControl
                         }
 
                         message.Save(tempFilePath, SaveOptions.DefaultHtml);
+                        // The page opens in the system's viewer, where it can be printed.
+                        await FileHelper.OpenUrl(tempFilePath);
                     }
                 }
             }
