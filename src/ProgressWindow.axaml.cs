@@ -2266,9 +2266,10 @@ public partial class ProgressWindow : Window
         string filename = SanitizeFileName(message.Subject);
         var fileExt = exportFormat.ToLower();
         string finalFilePath = Path.Combine(folderPath,filename);
-        // The date part is always formatted day-month-year inside parentheses, whichever
-        // convention label selected it.
+        // The date part is formatted inside parentheses as its convention label says:
+        // day-month-year for Date(DD-MM-YYYY), year-month-day for Date(YYYY-MM-DD).
         var fileDate = $"({message.DeliveryTime:dd-MM-yyyy})";
+        var isoDate = $"({message.DeliveryTime:yyyy-MM-dd})";
         var Sender = $"[{message.SenderEmailAddress}]";
         switch (namingConvention)
         {
@@ -2276,25 +2277,25 @@ public partial class ProgressWindow : Window
                  finalFilePath = Path.Combine(folderPath, filename + $".{fileExt}");
                 break;
             case "Subject+Date(YYYY-MM-DD)":
-                 finalFilePath = Path.Combine(folderPath, filename + " " + fileDate + $".{fileExt}");
+                 finalFilePath = Path.Combine(folderPath, filename + " " + isoDate + $".{fileExt}");
                 break;
             case "Subject+Date(DD-MM-YYYY)":
                  finalFilePath = Path.Combine(folderPath, filename + " " + fileDate + $".{fileExt}");
                 break;
-            case "Date(DD-MM-YYYY)+Subject":
-                 finalFilePath = Path.Combine(folderPath, fileDate + " " + filename + $".{fileExt}");
+            case "Date(YYYY-MM-DD)+Subject":
+                 finalFilePath = Path.Combine(folderPath, isoDate + " " + filename + $".{fileExt}");
                 break;
             case "From+Subject+Date(DD-MM-YYYY)":
                 finalFilePath = Path.Combine(folderPath, Sender + " " + filename + " " + fileDate + $".{fileExt}");
                 break;
             case "From+Subject+Date(YYYY-MM-DD)":
-                finalFilePath = Path.Combine(folderPath, Sender + " " + filename + " " + fileDate + $".{fileExt}");
+                finalFilePath = Path.Combine(folderPath, Sender + " " + filename + " " + isoDate + $".{fileExt}");
                 break;
             case "Date(DD-MM-YYYY)+From+Subject":
                 finalFilePath = Path.Combine(folderPath, fileDate + " " + Sender + " " + filename + $".{fileExt}");
                 break;
             case "Date(YYYY-MM-DD)+From+Subject":
-                finalFilePath = Path.Combine(folderPath, fileDate + " " + Sender + " " + filename + $".{fileExt}");
+                finalFilePath = Path.Combine(folderPath, isoDate + " " + Sender + " " + filename + $".{fileExt}");
                 break;
             default:
                 // Unknown or empty naming conventions get a fresh GUID name, so such files never

@@ -38,7 +38,7 @@ namespace Aspose.Email.Mapi
             if (stream.CanSeek) stream.Position = 0;
             var data = new MemoryStream();
             stream.CopyTo(data);
-            var flags = MessageFlagsOf(data);
+            var flags = MessageFlags(data);
             data.Position = 0;
             using var msg = new OutlookMessage(data);
             var mime = new MimeMessage { Subject = msg.Subject ?? "" };
@@ -64,8 +64,11 @@ namespace Aspose.Email.Mapi
             return new MapiMessage(new MailMessage(mime, (flags & (int)MapiMessageFlags.MSGFLAG_READ) != 0));
         }
 
-        /// <summary>PR_MESSAGE_FLAGS (0x0E07, a 32-bit integer) from the message's property stream.</summary>
-        private static int MessageFlagsOf(Stream msg)
+        /// <summary>
+        /// PR_MESSAGE_FLAGS (0x0E07, a 32-bit integer) from a .msg's top-level property stream;
+        /// where an update is given, the flags are replaced by what it returns.
+        /// </summary>
+        private static int MessageFlags(Stream msg, Func<int, int> update = null)
         {
             msg.Position = 0;
             using var root = RootStorage.Open(msg, StorageModeFlags.LeaveOpen);
@@ -76,7 +79,15 @@ namespace Aspose.Email.Mapi
             // the property flags and an 8-byte value.
             for (var i = 32; i + 16 <= data.Length; i += 16)
             {
-                if (BitConverter.ToUInt32(data, i) == 0x0E070003) return BitConverter.ToInt32(data, i + 8);
+                if (BitConverter.ToUInt32(data, i) != 0x0E070003) continue;
+                var flags = BitConverter.ToInt32(data, i + 8);
+                if (update != null)
+                {
+                    flags = update(flags);
+                    properties.Position = i + 8;
+                    properties.Write(BitConverter.GetBytes(flags));
+                }
+                return flags;
             }
             return 0;
         }
@@ -132,8 +143,12 @@ namespace Aspose.Email.Mapi
                 var contentId = (attachment as LinkedResource)?.ContentId ?? "";
                 email.Attachments.Add(data, attachment.Name, -1, contentId != "", contentId);
             }
-            if (mail.IsRead) email.AddProperty(MsgKit.PropertyTags.PR_MESSAGE_FLAGS, (int)MapiMessageFlags.MSGFLAG_READ);
-            email.Save(stream);
+            var msg = new MemoryStream();
+            email.Save(msg);
+            // MsgKit writes the message flags itself, as unread; the read flag is set afterwards.
+            if (mail.IsRead) MessageFlags(msg, flags => flags | (int)MapiMessageFlags.MSGFLAG_READ);
+            msg.Position = 0;
+            msg.CopyTo(stream);
         }
 
         public void Dispose() { }

@@ -73,6 +73,8 @@ public class MainViewTests
         Assert.Equal(22, model.FilteredMessages.Count);
 
         // The reading pane shows the selected message; its attachment fills the strip.
+        await TestApp.WaitFor(() => model.Attachments.Count == 1);
+        Assert.Equal("report0.txt", model.Attachments[0].Name);
         var list = view.FindControl<ListBox>("ListView")!;
         list.SelectedItem = model.FilteredMessages[5];
         await TestApp.WaitFor(() => model.Attachments.Count == 1);
