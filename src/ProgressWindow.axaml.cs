@@ -1043,16 +1043,17 @@ public partial class ProgressWindow : Window
     }
 
     /// <summary>
-    /// Walks MBOX nodes, where Name holds the source path. It maps well-known folder names to the
-    /// mailbox's own folders only at the root and creates or reuses ordinary folders elsewhere.
+    /// Walks MBOX nodes, where Name holds the folder's name and File the source path. It maps
+    /// well-known folder names to the mailbox's own folders only at the root and creates or reuses
+    /// ordinary folders elsewhere.
     /// </summary>
     private async Task ExportMessagesOfficePrimary(TreeNode Node, ExchangeFolderInfo Parent, ExportProgressViewModel viewModel)
     {
         try
         {
             int index = 1;
-            // Folder names come from the file name without extension. For example, a path ending
-            // in "Inbox.mbox" gives "Inbox".
+            // Folder names come from the node's name without any extension. For example, the
+            // folder "Inbox" of "Inbox.mbox" stays "Inbox".
             var NodeName = Path.GetFileNameWithoutExtension(Node.Name);
             if (IsNodeChecked(Node))
             {
@@ -1144,7 +1145,7 @@ public partial class ProgressWindow : Window
 
                 if (Node.Tag.ToString() == "mbox")
                 {
-                    var fileStream = new FileStream(Node.Name, FileMode.Open, FileAccess.Read);
+                    var fileStream = new FileStream(Node.File, FileMode.Open, FileAccess.Read);
                     var mboxReader = new MboxrdStorageReader(fileStream, false);
 
                     // Convert.ToInt32 throws if Count is out of int range, and the outer catch
@@ -1250,9 +1251,9 @@ public partial class ProgressWindow : Window
     }
 
     /// <summary>
-    /// Walks Thunderbird trees, where display text carries a count and File holds the path. Nodes
-    /// with children that are not mbox become plain containers, and any messages of their own are
-    /// not uploaded.
+    /// Walks Thunderbird trees, where display text carries a count and File holds the path. Plain
+    /// folder nodes with children become containers; mbox and maildir nodes upload their messages
+    /// and then their children.
     /// </summary>
     async private Task ExportTMessagesOfficePrimary(TreeNode Node, ExchangeFolderInfo Parent, ExportProgressViewModel viewModel)
     {
@@ -1266,7 +1267,9 @@ public partial class ProgressWindow : Window
             if (IsNodeChecked(Node))
             {
                 var folder = new ExchangeFolderInfo();
-                if (Node.HasChildren && Node.Tag.ToString() != "mbox")
+                // Only plain folders are containers: a maildir ("cur") folder also has children on
+                // disk, and its own messages are uploaded below like an mbox file's.
+                if (Node.HasChildren && Node.Tag.ToString() == "folder")
                 {
                     // This container folder is created without checking whether it already exists.
                     folder = viewModel.Client.CreateFolder(Parent.Uri, NodeName);
@@ -1591,7 +1594,7 @@ public partial class ProgressWindow : Window
 
                 if (Node.Tag.ToString() == "mbox")
                 {
-                    var fileStream = new FileStream(Node.Name, FileMode.Open, FileAccess.Read);
+                    var fileStream = new FileStream(Node.File, FileMode.Open, FileAccess.Read);
                     var mboxReader = new MboxrdStorageReader(fileStream, false);
 
                     var count = Convert.ToInt32(Node.Count);
@@ -1706,7 +1709,7 @@ public partial class ProgressWindow : Window
 
                 if (Node.Tag.ToString() == "mbox")
                 {
-                    var fileStream = new FileStream(Node.Name, FileMode.Open, FileAccess.Read);
+                    var fileStream = new FileStream(Node.File, FileMode.Open, FileAccess.Read);
                     var mboxReader = new MboxrdStorageReader(fileStream, false);
                     var count = Convert.ToInt32(Node.Count);
                     await Dispatcher.UIThread.InvokeAsync(() =>
@@ -1811,7 +1814,7 @@ public partial class ProgressWindow : Window
             if (IsNodeChecked(Node))
             {
                 var Folder = new ExchangeFolderInfo();
-                if (Node.HasChildren)
+                if (Node.HasChildren && Node.Tag.ToString() == "folder")
                 {
                     if (!viewModel.Client.FolderExists(Parent.Uri, NodeName, out Folder))
                     {
@@ -1987,7 +1990,7 @@ public partial class ProgressWindow : Window
 
                 if (Node.Tag.ToString() == "mbox")
                 {
-                    var fileStream = new FileStream(Node.Name, FileMode.Open, FileAccess.Read);
+                    var fileStream = new FileStream(Node.File, FileMode.Open, FileAccess.Read);
                     var mboxReader = new MboxrdStorageReader(fileStream, false);
 
                     var count = Convert.ToInt32(Node.Count);

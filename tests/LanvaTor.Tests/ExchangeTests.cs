@@ -1,0 +1,134 @@
+using Aspose.Email.Clients.Exchange.WebService;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using LanvaTor.ViewModels;
+using LanvaTor.Views;
+using Xunit;
+
+namespace LanvaTor.Tests;
+
+public class ExchangeTests
+{
+    private const string Server = "https://exchange.example.com/EWS/Exchange.asmx";
+
+    private static string Mailbox(string user) =>
+        Path.Combine(Environment.GetEnvironmentVariable("LANVATOR_EXCHANGE_DIR")!, "exchange.example.com", user);
+
+    private static int Count(string user, string folder) =>
+        Directory.GetFiles(Path.Combine(Mailbox(user), folder), "*.eml").Length;
+
+    private static async Task<ProgressWindow> Upload(string path, string loadType, string user, bool primary, string folderName)
+    {
+        var nodes = await ExportTests.LoadTree(path, loadType);
+        nodes[0].IsChecked = true;
+        var viewModel = new ExportProgressViewModel(nodes, loadType, false, "liveserver", null, false, null, null, null)
+        {
+            Client = EWSClient.GetEWSClient(Server, user, "secret"),
+            IsPrimaryChecked = primary,
+            ArchiveName = folderName
+        };
+        return await ExportTests.RunExport(viewModel);
+    }
+
+    [AvaloniaFact]
+    public async Task MboxTree_ToPrimaryMailbox_InboxLandsInInbox()
+    {
+        var user = "primary-" + Guid.NewGuid().ToString("N");
+        await Upload(MailFixtures.MboxFolder(), "Mbox", user, true, "");
+
+        Assert.Equal(20, Count(user, "primary/Inbox"));
+        Assert.Equal(3, Count(user, "primary/Sent Items"));
+        Assert.Equal(2, Count(user, "primary/Old/Archive"));
+        // Even messages were read; their read state is recorded by the server.
+        Assert.Equal(10 + 2 + 1, File.ReadAllLines(Path.Combine(Mailbox(user), "read.txt")).Length);
+    }
+
+    [AvaloniaFact]
+    public async Task ThunderbirdTree_IntoNamedPrimaryFolder()
+    {
+        var user = "named-" + Guid.NewGuid().ToString("N");
+        await Upload(MailFixtures.ThunderbirdProfile(), "Thunderbird", user, true, "Imported");
+
+        Assert.Equal(20, Count(user, "primary/Imported/Local Folders/Inbox"));
+        Assert.Equal(3, Count(user, "primary/Imported/Local Folders/Inbox/Projects"));
+        Assert.Equal(4, Count(user, "primary/Imported/Local Folders/Archive"));
+        Assert.Equal(20, Count(user, "primary/Imported/imap.example.com/INBOX"));
+        Assert.Equal(0, Count(user, "primary/Inbox"));
+    }
+
+    [AvaloniaFact]
+    public async Task MboxTree_ToExistingArchive()
+    {
+        var user = "archive-" + Guid.NewGuid().ToString("N");
+        Directory.CreateDirectory(Path.Combine(Mailbox(user), "archive"));
+        await Upload(MailFixtures.MboxFolder(), "Mbox", user, false, "");
+
+        Assert.Equal(20, Count(user, "archive/Inbox"));
+        Assert.Equal(3, Count(user, "archive/Sent"));
+        Assert.Equal(0, Count(user, "primary/Inbox"));
+    }
+
+    [AvaloniaFact]
+    public async Task Archive_WhenMailboxHasNone_ShowsInPlaceArchiveWindow()
+    {
+        var user = "noarchive-" + Guid.NewGuid().ToString("N");
+        var nodes = await ExportTests.LoadTree(MailFixtures.MboxFolder(), "Mbox");
+        nodes[0].IsChecked = true;
+        var owner = TestApp.MainWindow;
+        owner.Show();
+        var progress = new ProgressWindow
+        {
+            DataContext = new ExportProgressViewModel(nodes, "Mbox", false, "liveserver", null, false, null, null, null)
+            {
+                Client = EWSClient.GetEWSClient(Server, user, "secret"),
+                IsPrimaryChecked = false,
+                ArchiveName = "Old mail"
+            }
+        };
+        var closed = progress.ShowDialog(owner);
+
+        var notice = await TestApp.WaitForDialog<InPlaceArchiveWindow>(progress);
+        Assert.Contains("not enabled", notice.FindControl<TextBlock>("MessageText")!.Text);
+        notice.Click("OK");
+        await TestApp.WaitFor(() => closed.IsCompleted);
+        Assert.False(Directory.Exists(Path.Combine(Mailbox(user), "archive")));
+    }
+
+    [AvaloniaFact]
+    public async Task LoginWindow_AsksForFieldsShowsFailureThenUploads()
+    {
+        var nodes = await ExportTests.LoadTree(MailFixtures.MboxFolder(), "Mbox");
+        nodes[0].Nodes.Single(n => n.Name == "Sent").IsChecked = true;
+        var owner = TestApp.MainWindow;
+        owner.Show();
+        var serverWindow = new ExchangeServerWindow
+        {
+            DataContext = new ExchangeServerViewModel(nodes, "Mbox", "liveserver", false, null, null) { IsCreatePrimaryChecked = true, PrimaryMailbox = "From Sent" }
+        };
+        _ = serverWindow.ShowDialog(owner);
+        serverWindow.Click("Next");
+        var login = await TestApp.WaitForDialog<ExchangeLoginWindow>(serverWindow);
+
+        async Task<string> SignIn()
+        {
+            login.Click("Sign in");
+            var box = await TestApp.WaitForDialog<MessageBox>(login);
+            var text = box.FindControl<TextBlock>("MessageText")!.Text!;
+            box.Close();
+            await TestApp.WaitFor(() => !login.OwnedWindows.Any());
+            return text;
+        }
+
+        Assert.Equal("Please enter the server URL.", await SignIn());
+        login.FindControl<TextBox>("ServerTextBox")!.Text = "exchange.example.com";
+        login.FindControl<TextBox>("UsernameTextBox")!.Text = "login-user";
+        Assert.Equal("Please enter the password.", await SignIn());
+        login.FindControl<TextBox>("PasswordTextBox")!.Text = "secret";
+        Assert.StartsWith("Unable to sign in: Unable to connect to the remote server", await SignIn());
+
+        login.FindControl<TextBox>("ServerTextBox")!.Text = Server;
+        login.Click("Sign in");
+        await TestApp.WaitFor(() => !serverWindow.IsVisible, seconds: 60);
+        Assert.Equal(3, Count("login-user", "primary/From Sent/Sent"));
+    }
+}
