@@ -17,24 +17,23 @@ public class ExchangeTests
     private static int Count(string user, string folder) =>
         Directory.GetFiles(Path.Combine(Mailbox(user), folder), "*.eml").Length;
 
-    private static async Task<ProgressWindow> Upload(string path, string loadType, string user, bool primary, string folderName)
+    private static async Task<ExportProgressViewModel> UploadViewModel(string path, string loadType, string user, bool primary, string folderName)
     {
         var nodes = await ExportTests.LoadTree(path, loadType);
         nodes[0].IsChecked = true;
-        var viewModel = new ExportProgressViewModel(nodes, loadType, false, "liveserver", null, false, null, null, null)
+        return new ExportProgressViewModel(nodes, loadType, false, "liveserver", null, false, null, null, null)
         {
             Client = EWSClient.GetEWSClient(Server, user, "secret"),
             IsPrimaryChecked = primary,
             ArchiveName = folderName
         };
-        return await ExportTests.RunExport(viewModel);
     }
 
     [AvaloniaFact]
     public async Task MboxTree_ToPrimaryMailbox_InboxLandsInInbox()
     {
         var user = "primary-" + Guid.NewGuid().ToString("N");
-        await Upload(MailFixtures.MboxFolder(), "Mbox", user, true, "");
+        await ExportTests.RunExport(await UploadViewModel(MailFixtures.MboxFolder(), "Mbox", user, true, ""));
 
         Assert.Equal(20, Count(user, "primary/Inbox"));
         Assert.Equal(3, Count(user, "primary/Sent Items"));
@@ -47,7 +46,7 @@ public class ExchangeTests
     public async Task ThunderbirdTree_IntoNamedPrimaryFolder()
     {
         var user = "named-" + Guid.NewGuid().ToString("N");
-        await Upload(MailFixtures.ThunderbirdProfile(), "Thunderbird", user, true, "Imported");
+        await ExportTests.RunExport(await UploadViewModel(MailFixtures.ThunderbirdProfile(), "Thunderbird", user, true, "Imported"));
 
         Assert.Equal(20, Count(user, "primary/Imported/Local Folders/Inbox"));
         Assert.Equal(3, Count(user, "primary/Imported/Local Folders/Inbox/Projects"));
@@ -61,7 +60,7 @@ public class ExchangeTests
     {
         var user = "archive-" + Guid.NewGuid().ToString("N");
         Directory.CreateDirectory(Path.Combine(Mailbox(user), "archive"));
-        await Upload(MailFixtures.MboxFolder(), "Mbox", user, false, "");
+        await ExportTests.RunExport(await UploadViewModel(MailFixtures.MboxFolder(), "Mbox", user, false, ""));
 
         Assert.Equal(20, Count(user, "archive/Inbox"));
         Assert.Equal(3, Count(user, "archive/Sent"));
@@ -72,19 +71,9 @@ public class ExchangeTests
     public async Task Archive_WhenMailboxHasNone_ShowsInPlaceArchiveWindow()
     {
         var user = "noarchive-" + Guid.NewGuid().ToString("N");
-        var nodes = await ExportTests.LoadTree(MailFixtures.MboxFolder(), "Mbox");
-        nodes[0].IsChecked = true;
         var owner = TestApp.MainWindow;
         owner.Show();
-        var progress = new ProgressWindow
-        {
-            DataContext = new ExportProgressViewModel(nodes, "Mbox", false, "liveserver", null, false, null, null, null)
-            {
-                Client = EWSClient.GetEWSClient(Server, user, "secret"),
-                IsPrimaryChecked = false,
-                ArchiveName = "Old mail"
-            }
-        };
+        var progress = new ProgressWindow { DataContext = await UploadViewModel(MailFixtures.MboxFolder(), "Mbox", user, false, "Old mail") };
         var closed = progress.ShowDialog(owner);
 
         var notice = await TestApp.WaitForDialog<InPlaceArchiveWindow>(progress);
@@ -109,22 +98,12 @@ public class ExchangeTests
         serverWindow.Click("Next");
         var login = await TestApp.WaitForDialog<ExchangeLoginWindow>(serverWindow);
 
-        async Task<string> SignIn()
-        {
-            login.Click("Sign in");
-            var box = await TestApp.WaitForDialog<MessageBox>(login);
-            var text = box.FindControl<TextBlock>("MessageText")!.Text!;
-            box.Close();
-            await TestApp.WaitFor(() => !login.OwnedWindows.Any());
-            return text;
-        }
-
-        Assert.Equal("Please enter the server URL.", await SignIn());
+        Assert.Equal("Please enter the server URL.", await TestApp.MessageAfterClick(login, "Sign in"));
         login.FindControl<TextBox>("ServerTextBox")!.Text = "exchange.example.com";
         login.FindControl<TextBox>("UsernameTextBox")!.Text = "login-user";
-        Assert.Equal("Please enter the password.", await SignIn());
+        Assert.Equal("Please enter the password.", await TestApp.MessageAfterClick(login, "Sign in"));
         login.FindControl<TextBox>("PasswordTextBox")!.Text = "secret";
-        Assert.StartsWith("Unable to sign in: Unable to connect to the remote server", await SignIn());
+        Assert.StartsWith("Unable to sign in: Unable to connect to the remote server", await TestApp.MessageAfterClick(login, "Sign in"));
 
         login.FindControl<TextBox>("ServerTextBox")!.Text = Server;
         login.Click("Sign in");

@@ -138,19 +138,10 @@ public class ExportTests
         var window = new ExportWindow { DataContext = viewModel };
         _ = window.ShowDialog(owner);
 
-        async Task ExpectMessage(string text)
-        {
-            window.Click("Export");
-            var box = await TestApp.WaitForDialog<MessageBox>(window);
-            Assert.Equal(text, box.FindControl<TextBlock>("MessageText")!.Text);
-            box.Close();
-            await TestApp.WaitFor(() => !window.OwnedWindows.Any());
-        }
-
-        await ExpectMessage("Please select at least one folder to export.");
+        Assert.Equal("Please select at least one folder to export.", await TestApp.MessageAfterClick(window, "Export"));
         nodes[0].Nodes.Single(n => n.Name == "Sent").IsChecked = true;
         viewModel.ExportOptionChanged("eml");
-        await ExpectMessage("Please select a destination folder.");
+        Assert.Equal("Please select a destination folder.", await TestApp.MessageAfterClick(window, "Export"));
 
         viewModel.DestinationPath = MailFixtures.NewFolder();
         window.Click("Export");

@@ -50,20 +50,10 @@ public class LicenseTests
         Assert.True(model.IsHardwareIDCopied);
         Assert.Equal(model.HardwareID, await Avalonia.Input.Platform.ClipboardExtensions.TryGetTextAsync(window.Clipboard!));
 
-        async Task<string> Activate()
-        {
-            window.Click("Activate");
-            var box = await TestApp.WaitForDialog<MessageBox>(window);
-            var text = box.FindControl<TextBlock>("MessageText")!.Text!;
-            box.Close();
-            await TestApp.WaitFor(() => !window.OwnedWindows.Any());
-            return text;
-        }
-
-        Assert.Equal("Please select the license file.", await Activate());
+        Assert.Equal("Please select the license file.", await TestApp.MessageAfterClick(window, "Activate"));
         model.LicenseFilePath = Path.Combine(MailFixtures.NewFolder(), "license.lic");
         File.WriteAllText(model.LicenseFilePath, "LICENSE");
-        Assert.Contains("\"license.lic\" is not valid", await Activate());
+        Assert.Contains("\"license.lic\" is not valid", await TestApp.MessageAfterClick(window, "Activate"));
 
         window.Click("Cancel");
         await TestApp.WaitFor(() => !main.OwnedWindows.Any());

@@ -70,16 +70,6 @@ public class SearchTests
         var window = new SearchMailWindow { DataContext = search };
         _ = window.ShowDialog(owner);
 
-        async Task<string> Message(Window from, string button)
-        {
-            from.Click(button);
-            var box = await TestApp.WaitForDialog<MessageBox>(from);
-            var text = box.FindControl<TextBlock>("MessageText")!.Text!;
-            box.Close();
-            await TestApp.WaitFor(() => !from.OwnedWindows.Any());
-            return text;
-        }
-
         // Opening a result shows its header, body and attachments.
         var first = search.FilteredMessages.Single(m => m.Message.Subject == "Sent message 0");
         window.FindControl<ListBox>("ResultList")!.SelectedItem = first;
@@ -91,7 +81,7 @@ public class SearchTests
         preview.Close();
         await TestApp.WaitFor(() => !window.OwnedWindows.Any());
 
-        Assert.Equal("Please select at least one message to export.", await Message(window, "Export"));
+        Assert.Equal("Please select at least one message to export.", await TestApp.MessageAfterClick(window, "Export"));
 
         foreach (var (format, destination) in new[] { ("pst", MailFixtures.NewFolder()), ("eml", MailFixtures.NewFolder()) })
         {
@@ -100,7 +90,7 @@ public class SearchTests
             var export = await TestApp.WaitForDialog<SelectedExportWindow>(window);
             var model = (SelectedExportViewModel)export.DataContext!;
             model.ExportOptionChanged(format);
-            Assert.Equal("Please select a destination folder.", await Message(export, "Export"));
+            Assert.Equal("Please select a destination folder.", await TestApp.MessageAfterClick(export, "Export"));
             model.DestinationPath = destination;
             export.Click("Export");
             await TestApp.WaitFor(() => !window.OwnedWindows.Any(), seconds: 60);

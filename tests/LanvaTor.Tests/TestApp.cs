@@ -52,6 +52,17 @@ public static class TestApp
         }
     }
 
+    /// <summary>Clicks the window's button and returns the text of the message it shows, once closed.</summary>
+    public static async Task<string> MessageAfterClick(Window window, string button)
+    {
+        window.Click(button);
+        var box = await WaitForDialog<LanvaTor.Views.MessageBox>(window);
+        var text = box.FindControl<TextBlock>("MessageText")!.Text!;
+        box.Close();
+        await WaitFor(() => !window.OwnedWindows.Any());
+        return text;
+    }
+
     /// <summary>The window that this owner shows modally, once it is open.</summary>
     public static async Task<T> WaitForDialog<T>(Window owner) where T : Window
     {
