@@ -10,7 +10,6 @@ namespace Aspose.Email.Clients.Exchange
     public class ExchangeFolderInfo
     {
         public string Uri { get; set; }
-        public string DisplayName { get; set; }
     }
 
     public class ExchangeMailboxInfo
@@ -74,13 +73,13 @@ namespace Aspose.Email.Clients.Exchange.WebService
         {
             if (folderUri == "archivemsgfolderroot") folderUri = "archive";
             if (!Directory.Exists(PathOf(folderUri))) throw new Exception(FolderNotFound);
-            return new ExchangeFolderInfo { Uri = folderUri, DisplayName = Path.GetFileName(folderUri) };
+            return new ExchangeFolderInfo { Uri = folderUri };
         }
 
         public bool FolderExists(string parentFolderUri, string folderName, out ExchangeFolderInfo folder)
         {
             var uri = parentFolderUri + "/" + folderName;
-            folder = Directory.Exists(PathOf(uri)) ? new ExchangeFolderInfo { Uri = uri, DisplayName = folderName } : null;
+            folder = Directory.Exists(PathOf(uri)) ? new ExchangeFolderInfo { Uri = uri } : null;
             return folder != null;
         }
 
@@ -89,7 +88,7 @@ namespace Aspose.Email.Clients.Exchange.WebService
             GetFolderInfo(parentFolderUri);
             var uri = parentFolderUri + "/" + folderName;
             Directory.CreateDirectory(PathOf(uri));
-            return new ExchangeFolderInfo { Uri = uri, DisplayName = folderName };
+            return new ExchangeFolderInfo { Uri = uri };
         }
 
         /// <summary>Stores the message as an EML file in the folder; its id is its place in the mailbox.</summary>

@@ -10,9 +10,7 @@ namespace Aspose.Email.Mapi
     [Flags]
     public enum MapiMessageFlags : long
     {
-        MSGFLAG_READ = 1,
-        MSGFLAG_UNMODIFIED = 2,
-        MSGFLAG_UNSENT = 8
+        MSGFLAG_READ = 1
     }
 
     public class MailConversionOptions { }
@@ -35,6 +33,7 @@ namespace Aspose.Email.Mapi
         /// <summary>Reads a .msg file: its sender, recipients, subject, date, bodies, attachments and read flag.</summary>
         public static MapiMessage FromStream(Stream stream)
         {
+            // A .msg just written to a stream is read from the stream's start.
             if (stream.CanSeek) stream.Position = 0;
             var data = new MemoryStream();
             stream.CopyTo(data);
