@@ -115,6 +115,27 @@ public class ExportTests
     }
 
     [AvaloniaFact]
+    public async Task Abort_StopsARunningExport()
+    {
+        var nodes = await LoadTree(MailFixtures.MboxFolder(), "Mbox");
+        nodes[0].Nodes.Single(n => n.Name == "Inbox").IsChecked = true;
+        var destination = MailFixtures.NewFolder();
+        var owner = TestApp.MainWindow;
+        owner.Show();
+        var window = new ProgressWindow { DataContext = new ExportProgressViewModel(nodes, "Mbox", false, "pdf", destination, false, null, null, "Subject") };
+        var closed = window.ShowDialog(owner);
+        var inbox = Path.Combine(destination, "NordeLix", "Mailbox", "Inbox");
+        await TestApp.WaitFor(() => Directory.Exists(inbox) && Directory.GetFiles(inbox).Length > 0, seconds: 60);
+
+        window.Click("Abort");
+        await TestApp.WaitFor(() => closed.IsCompleted, seconds: 60);
+
+        Assert.Equal(Helpers.Enums.DialogResult.Error, window.Result);
+        Assert.InRange(Directory.GetFiles(inbox).Length, 1, 19);
+        Assert.Contains(Directory.GetFiles(Path.Combine(destination, "NordeLix"), "*.log"), log => File.ReadAllText(log).Contains("Cancelled By User"));
+    }
+
+    [AvaloniaFact]
     public async Task Files_DateFilterKeepsMessagesInRange()
     {
         var nodes = await LoadTree(MailFixtures.MboxFolder(), "Mbox");

@@ -13,8 +13,8 @@ namespace LanvaTor.Tests;
 
 /// <summary>
 /// Starts the program's own App headless, with a desktop lifetime so that App builds its main
-/// window as it does at a real start. Settings and the Exchange stand-in's mailboxes go to a
-/// temporary folder.
+/// window as it does at a real start. Settings, the Exchange stand-in's mailboxes and the upload
+/// logs that the program writes on the desktop go to a temporary folder.
 /// </summary>
 public static class TestApp
 {
@@ -23,6 +23,7 @@ public static class TestApp
     [System.Runtime.CompilerServices.ModuleInitializer]
     public static void UseTemporaryDataFolder()
     {
+        Environment.SetEnvironmentVariable("HOME", DataFolder);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataFolder);
         Environment.SetEnvironmentVariable("LANVATOR_EXCHANGE_DIR", Path.Combine(DataFolder, "Exchange"));
     }
