@@ -24,6 +24,7 @@ public static class TestApp
     public static void UseTemporaryDataFolder()
     {
         Environment.SetEnvironmentVariable("HOME", DataFolder);
+        Directory.CreateDirectory(Path.Combine(DataFolder, "Desktop"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataFolder);
         Environment.SetEnvironmentVariable("LANVATOR_EXCHANGE_DIR", Path.Combine(DataFolder, "Exchange"));
     }
