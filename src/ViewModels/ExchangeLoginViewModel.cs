@@ -1,4 +1,3 @@
-
 namespace LanvaTor.ViewModels
 {
     /// <summary>
