@@ -19,6 +19,20 @@ public partial class SearchMailWindow : Window
         Closed += (s, e) => (DataContext as SearchMailViewModel)?.StopCommand();
     }
 
+    private async void SearchButton_Click(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is not SearchMailViewModel viewModel)
+            return;
+
+        if (!viewModel.IsAnyNodeChecked(viewModel.Nodes))
+        {
+            await MessageBox.ShowAsync(this, "Please select at least one folder to search.");
+            return;
+        }
+
+        await viewModel.SearchCommand();
+    }
+
     private async void ResultList_DoubleTapped(object? sender, TappedEventArgs e)
     {
         await OpenSelectedResult();

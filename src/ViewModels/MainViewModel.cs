@@ -348,7 +348,7 @@ namespace LanvaTor.ViewModels
             bool match = true;
             if (!string.IsNullOrEmpty(FilterText))
             {
-                bool fromMatch = message.From?.DisplayName.Contains(FilterText, StringComparison.OrdinalIgnoreCase) == true ||
+                bool fromMatch = message.From?.DisplayName?.Contains(FilterText, StringComparison.OrdinalIgnoreCase) == true ||
                                message.From?.Address.Contains(FilterText, StringComparison.OrdinalIgnoreCase) == true;
 
                 // Addresses are joined with ";" before searching, so text spanning two addresses

@@ -507,8 +507,8 @@ public partial class MainView : UserControl
     }
 
     /// <summary>
-    /// Clearing filters reloads the current folder from the start with a new reader. Unlike a
-    /// folder change, FilterText and Messages are kept.
+    /// Clearing filters reloads the current folder from the start with a new reader; the button's
+    /// ClearFiltersCommand then empties FilterText. Unlike a folder change, Messages are kept.
     /// </summary>
     private async void ClearQuickFiltersButton_Click(object? sender, RoutedEventArgs e)
     {

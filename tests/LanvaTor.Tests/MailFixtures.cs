@@ -1,5 +1,6 @@
+using Avalonia.Automation.Peers;
+using Avalonia.Automation.Provider;
 using Avalonia.Controls;
-using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using MimeKit;
 
@@ -11,13 +12,13 @@ public static class MailFixtures
     public static string NewFolder() => Directory.CreateTempSubdirectory("lanvator-mail").FullName;
 
     /// <summary>
-    /// Message i of a folder: from alice (even i) or bob (odd i), dated 1 January 2024 plus i
-    /// days, with an attachment when i is a multiple of 5, read when i is even.
+    /// Message i of a folder: from alice (even i) or bob, with no display name (odd i), dated
+    /// 1 January 2024 plus i days, with an attachment when i is a multiple of 5, read when i is even.
     /// </summary>
     public static MimeMessage Message(string folder, int i)
     {
         var message = new MimeMessage { Subject = $"{folder} message {i}", Date = new DateTimeOffset(2024, 1, 1, 9, 0, 0, TimeSpan.Zero).AddDays(i) };
-        message.From.Add(i % 2 == 0 ? new MailboxAddress("Alice Adams", "alice@example.com") : new MailboxAddress("Bob Brown", "bob@example.org"));
+        message.From.Add(i % 2 == 0 ? new MailboxAddress("Alice Adams", "alice@example.com") : new MailboxAddress("", "bob@example.org"));
         message.To.Add(new MailboxAddress("Carol", "carol@example.net"));
         message.Headers.Add("X-Mozilla-Status", i % 2 == 0 ? "0001" : "0000");
         var body = new BodyBuilder { TextBody = $"Body of {folder} message {i}.\nword{i}", HtmlBody = $"<html><body><p>Body of {folder} message {i}.</p><p>word{i}</p></body></html>" };
@@ -67,11 +68,11 @@ public static class MailFixtures
         return folder;
     }
 
-    /// <summary>Clicks the button whose content, or a text inside it, is the given text.</summary>
+    /// <summary>Clicks the button whose content, or a text inside it, is the given text: its Click, then its Command.</summary>
     public static void Click(this Control root, string text)
     {
         var button = root.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, text)
             || (b.Content is ILogical content && content.GetSelfAndLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == text)));
-        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(button)).Invoke();
     }
 }

@@ -90,14 +90,17 @@ public class MainViewTests
         await TestApp.WaitFor(() => model.FilteredMessages.Count == 11, seconds: 10);
         Assert.All(model.FilteredMessages, m => Assert.Equal("bob@example.org", m.SenderEmail));
 
-        // Attachment filter, then clear quick filters restores the first page.
-        model.FilterText = "";
+        // The attachment filter on top of the text, then clear quick filters empties both and
+        // lists the folder's first page again.
         model.IsHasAttachmentsChecked = true;
         await model.FilterAttachment();
-        Assert.Equal(new[] { 0, 5, 10, 15, 20 }, model.FilteredMessages.Select(m => int.Parse(m.Subject.Split(' ')[^1])));
-        var quickFilter = (Flyout)Avalonia.Controls.Primitives.FlyoutBase.GetAttachedFlyout(view.FindControl<Border>("SearchBorder")!)!;
+        Assert.Equal(new[] { 5, 15 }, model.FilteredMessages.Select(m => int.Parse(m.Subject.Split(' ')[^1])));
+        var border = view.FindControl<Border>("SearchBorder")!;
+        Avalonia.Controls.Primitives.FlyoutBase.ShowAttachedFlyout(border);
+        var quickFilter = (Flyout)Avalonia.Controls.Primitives.FlyoutBase.GetAttachedFlyout(border)!;
         ((Control)quickFilter.Content!).Click("Clear quick filters");
-        await TestApp.WaitFor(() => model.FilteredMessages.Count == 20 && !model.IsHasAttachmentsChecked);
+        await TestApp.WaitFor(() => model.FilteredMessages.Select(m => m.Subject).SequenceEqual(Enumerable.Range(0, 20).Select(i => $"Inbox message {i}")), seconds: 10);
+        Assert.Equal(("", false), (model.FilterText, model.IsHasAttachmentsChecked));
     }
 
     [AvaloniaFact]

@@ -70,6 +70,14 @@ public class SearchTests
         var window = new SearchMailWindow { DataContext = search };
         _ = window.ShowDialog(owner);
 
+        // Search asks for a folder when none is ticked, and searches again once one is.
+        search.Nodes[0].IsChecked = false;
+        Assert.Equal("Please select at least one folder to search.", await TestApp.MessageAfterClick(window, "Search"));
+        Assert.Equal(3, search.FilteredMessages.Count);
+        search.Nodes[0].IsChecked = true;
+        window.Click("Search");
+        await TestApp.WaitFor(() => !search.IsLoading && search.FilteredMessages.Count == 3);
+
         // Opening a result shows its header, body and attachments.
         var first = search.FilteredMessages.Single(m => m.Message.Subject == "Sent message 0");
         window.FindControl<ListBox>("ResultList")!.SelectedItem = first;
