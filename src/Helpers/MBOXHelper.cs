@@ -271,7 +271,7 @@ namespace LanvaTor.Helpers
                 {
                     string key = subDir.Name.Replace(".sbd", "");
                     // Reuses a node with the same key, so "Foo.sbd" merges into an existing "Foo"
-                    // node; GetNode also matches the parent itself if its key equals the name.
+                    // node.
                     Models.TreeNode subFolderNode = GetNode(parentNode, key);
                     if (subFolderNode == null)
                     {
@@ -291,18 +291,15 @@ namespace LanvaTor.Helpers
         }
 
         /// <summary>
-        /// Searches a node and its direct children for a tree node by key.
+        /// Searches the direct children of a node for a tree node by key.
         /// </summary>
         /// <param name="node">The node to start the search from.</param>
         /// <param name="key">The key to search for.</param>
         /// <returns>The matching tree node, or null if not found.</returns>
         public static Models.TreeNode GetNode(Models.TreeNode node, string key)
         {
-            // Only the node and its direct children are checked; deeper descendants are never
-            // searched.
-            if (node.Key == key)
-                return node;
-
+            // Only the node's direct children are checked; the node itself and deeper
+            // descendants are never matched.
             var foundNode = node.Nodes.FirstOrDefault(n => n.Key == key);
             return foundNode;
 
@@ -456,10 +453,12 @@ namespace LanvaTor.Helpers
             if (node.Tag == "cur")
             {
                 // entryId is a position in file enumeration order, which is not guaranteed stable,
-                // so it must come from the same ordering used when listing; out of range yields a
-                // null file name passed to Load.
+                // so it must come from the same ordering used when listing; out of range yields
+                // null.
                 var folder = new DirectoryInfo(node.File);
                 var file = await Task.Run(() => folder.EnumerateFiles().Skip(entryId).FirstOrDefault());
+                if (file == null)
+                    return null;
                 MailMessage message = Aspose.Email.MailMessage.Load(file?.FullName, new Aspose.Email.EmlLoadOptions());
                 return message;
             }

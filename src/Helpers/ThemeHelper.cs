@@ -40,8 +40,8 @@ namespace LanvaTor.Helpers
             // Replace only selected background colors
             foreach (var bgColor in LightBackgroundColors)
             {
-                // The background pass runs first. A replacement colour that itself appears in the
-                // text set could then be changed again by the next loop.
+                // The background pass runs first; the text pass below leaves background colours
+                // alone.
                 html = ReplaceColor(html, bgColor, backgroundColor, isBackground: true);
             }
 
@@ -85,7 +85,7 @@ namespace LanvaTor.Helpers
             {
                 // The head pattern has no Singleline option, so a head spanning several lines is
                 // not skipped over and body is placed straight after the html tag.
-                return Regex.Replace(html, @"(<html[^>]*>\s*(?:<head>.*?</head>)?\s*)", "$1<body>") + "</body>";
+                return Regex.Replace(html, @"(<html[^>]*>\s*(?:<head>.*?</head>)?\s*)", "$1<body>", RegexOptions.IgnoreCase) + "</body>";
             }
 
             // Case 4: Already has both <html> and <body> → No changes
@@ -101,7 +101,7 @@ namespace LanvaTor.Helpers
             // also matches the start of a longer token such as #ffffff80.
             string pattern = isBackground
                 ? @"(background(?:-color)?\s*:\s*)(" + oldColor + ")"
-                : @"(color\s*:\s*)(" + oldColor + ")";
+                : @"((?<!-)color\s*:\s*)(" + oldColor + ")";
 
             return Regex.Replace(html, pattern, match =>
             {
@@ -150,7 +150,7 @@ namespace LanvaTor.Helpers
                 string attributes = match.Groups[1].Value;
 
                 // ✅ If there's no style attribute, add one
-                if (!attributes.Contains("style"))
+                if (!Regex.IsMatch(attributes, @"(?<![-\w])style\s*=", RegexOptions.IgnoreCase))
                 {
                     attributes += $" style=\"color: {foregroundColor} !important;\"";
                 }

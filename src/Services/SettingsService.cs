@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 
 namespace LanvaTor.Services
@@ -57,7 +58,7 @@ namespace LanvaTor.Services
         {
             try
             {
-                // Password is a plain property of Account, so it is written into this JSON as is.
+                // Account.Password is left out of this JSON; it is kept in memory for this run only.
                 var json = JsonSerializer.Serialize(_settings, new JsonSerializerOptions
                 {
                     WriteIndented = true
@@ -116,6 +117,8 @@ namespace LanvaTor.Services
 
         public Task SaveRecentAccountAsync(List<Account> recentAccounts)
         {
+            // Copied first: the caller may pass back the live list from GetRecentAccountsAsync.
+            recentAccounts = recentAccounts.ToList();
             _settings.RecentAccounts.Clear();
             _settings.RecentAccounts.AddRange(recentAccounts);
             // A loop here because the list passed in can be any length. With 8 entries, the last 3
@@ -135,11 +138,12 @@ namespace LanvaTor.Services
         public List<Account> RecentAccounts { get; set; } = new List<Account>();
     }
     /// <summary>
-    /// Password is kept in plain text next to the other connection details.
+    /// Password is kept next to the other connection details in memory, but never saved.
     /// </summary>
     public class Account
     {
         public string? Username { get; set; }
+        [JsonIgnore]
         public string? Password { get; set; }
         public string? Host { get; set; }
         public int Port { get; set; }

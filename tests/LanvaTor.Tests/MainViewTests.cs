@@ -103,6 +103,13 @@ public class MainViewTests
         Assert.Equal(("", false), (model.FilterText, model.IsHasAttachmentsChecked));
     }
 
+    [Fact]
+    public void DarkTheme_RecoloursTextButNotDarkBackgrounds()
+    {
+        var html = LanvaTor.Helpers.ThemeHelper.ConvertToDarkTheme("<p style=\"background-color: #333333; color: #333333\">x</p>", "#000000", "#ffffff");
+        Assert.Contains("background-color: #333333; color: #ffffff", html);
+    }
+
     [AvaloniaFact]
     public async Task Trial_SaveMessageShowsPurchaseNotice()
     {

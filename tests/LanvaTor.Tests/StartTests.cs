@@ -32,14 +32,19 @@ public class StartTests
         {
             await settings.SaveLastOpenedAccountAsync(new Account { Username = "user" + i, Host = "mail.example.org", Port = 993 });
         }
-        await settings.SaveLastOpenedAccountAsync(new Account { Username = "user3", Host = "mail.example.org", Port = 143 });
+        await settings.SaveLastOpenedAccountAsync(new Account { Username = "user3", Host = "mail.example.org", Port = 143, Password = "s3cret-pw" });
 
         var reopened = new SettingsService();
         Assert.Equal("user3", (await reopened.GetLastOpenedAccountAsync()).Username);
         var recent = await reopened.GetRecentAccountsAsync();
         Assert.Equal(new[] { "user3", "user6", "user5", "user4", "user2" }, recent.Select(a => a.Username));
         Assert.Equal(143, recent[0].Port);
-        Assert.True(File.Exists(Path.Combine(TestApp.DataFolder, "LanvaTor", "settings.json")));
+        var file = Path.Combine(TestApp.DataFolder, "LanvaTor", "settings.json");
+        Assert.DoesNotContain("s3cret-pw", File.ReadAllText(file));
+
+        // The recent list handed back as it came keeps its accounts.
+        await reopened.SaveRecentAccountAsync(recent);
+        Assert.Equal(5, (await new SettingsService().GetRecentAccountsAsync()).Count);
 
         await reopened.SaveRecentAccountAsync(Enumerable.Range(0, 8).Select(i => new Account { Username = "r" + i }).ToList());
         Assert.Equal(5, (await new SettingsService().GetRecentAccountsAsync()).Count);
