@@ -135,6 +135,15 @@ public partial class ProgressWindow : Window
             }
             Result = DialogResult.Error;
         }
+        catch (Exception ex)
+        {
+            Error = ex.ToString();
+            Result = DialogResult.Error;
+            using (var writer = new StreamWriter(LogFilePath, true))
+            {
+                await writer.WriteLineAsync(DateTime.Now + "::  File : , Error : " + ex.Message);
+            }
+        }
         // Always cleared before closing, so the view model never reports a finished window as
         // still running.
         viewModel.IsRunning = false;
@@ -527,7 +536,7 @@ public partial class ProgressWindow : Window
                     // -------- MBOX BRANCH --------
                     if (node.Tag.ToString() == "mbox")
                     {
-                        var fileStream = new FileStream(node.File, FileMode.Open, FileAccess.Read);
+                        using var fileStream = new FileStream(node.File, FileMode.Open, FileAccess.Read);
                         var mboxReader = new MboxrdStorageReader(fileStream, false);
 
                         await Dispatcher.UIThread.InvokeAsync(() =>
@@ -732,7 +741,7 @@ public partial class ProgressWindow : Window
                 // ==== MBOX ====
                 if (node.Tag.ToString() == "mbox")
                 {
-                    var fileStream = new FileStream(node.File, FileMode.Open, FileAccess.Read);
+                    using var fileStream = new FileStream(node.File, FileMode.Open, FileAccess.Read);
                     var mboxReader = new MboxrdStorageReader(fileStream, false);
 
                     await Dispatcher.UIThread.InvokeAsync(() =>
@@ -871,7 +880,7 @@ public partial class ProgressWindow : Window
                 }
                 catch (Exception)
                 {
-
+                    throw;
                 }
             }
             else
@@ -918,7 +927,7 @@ public partial class ProgressWindow : Window
                 }
                 catch (Exception)
                 {
-
+                    throw;
                 }
             }
         }
@@ -975,11 +984,12 @@ public partial class ProgressWindow : Window
                 catch (Exception ex)
                 {
                     // Only this exact server message, with CRLF line breaks, opens the archive
-                    // window. Any other failure ends the upload with no dialog.
+                    // window. Any other failure ends the upload and is logged as an error.
                     if (ex.Message == "Cannot get folder information\r\nErrorFolderNotFound\r\nThe specified folder could not be found in the store.")
                     {
                         await InPA.ShowDialog(this);
                     }
+                    else throw;
                 }
             }
             else
@@ -1037,6 +1047,7 @@ public partial class ProgressWindow : Window
                     {
                         await InPA.ShowDialog(this);
                     }
+                    else throw;
                 }
             }
         }
@@ -1145,25 +1156,25 @@ public partial class ProgressWindow : Window
 
                 if (Node.Tag.ToString() == "mbox")
                 {
-                    var fileStream = new FileStream(Node.File, FileMode.Open, FileAccess.Read);
+                    using var fileStream = new FileStream(Node.File, FileMode.Open, FileAccess.Read);
                     var mboxReader = new MboxrdStorageReader(fileStream, false);
 
                     // Convert.ToInt32 throws if Count is out of int range, and the outer catch
-                    // then ends this node silently.
+                    // then logs the error and ends this node.
                     var count = Convert.ToInt32(Node.Count);
 
                     await Dispatcher.UIThread.InvokeAsync(() =>
                     {
                         viewModel.ProgressValue = 0;
-                        // This cap of 20 applies to the bar even outside the trial build. With
-                        // more than 20 messages the bar fills early.
-                        viewModel.ProgressMaximum = count > 20 ? 20 : count;
+                        // The trial uploads at most 20 messages a folder, so its bar stops at 20.
+                        viewModel.ProgressMaximum = (App.IsDemo && count > 20) ? 20 : count;
                         viewModel.ExportCompleted = "[ Exporting : MBOX into  ] " + index.ToString();
                     });
                     int MessageCount = 0;
                     var message = mboxReader.ReadNextMessage();
                     while (message != null)
                     {
+                        cts.Token.ThrowIfCancellationRequested();
                         if (App.IsDemo && MessageCount >= 20) break;
                         // When the filter is on, both bounds must be set. Otherwise nothing from
                         // this file is uploaded.
@@ -1181,6 +1192,7 @@ public partial class ProgressWindow : Window
                                 using (MemoryStream s = new MemoryStream())
                                 {
                                     message.Save(s, SaveOptions.DefaultMsg);
+                                    s.Position = 0;
                                     var appendMessage = MapiMessage.FromStream(s);
                                     if (((long)appendMessage.Flags & 1) == 1)
                                     {
@@ -1204,7 +1216,8 @@ public partial class ProgressWindow : Window
                             }
                         }
                         // A failed read is retried once, which moves past the bad item. A second
-                        // failure leaves the loop and ends this folder through the outer catch.
+                        // failure leaves the loop and ends this folder through the outer catch, which
+                        // logs it.
                         try
                         {
                             message = mboxReader.ReadNextMessage();
@@ -1244,9 +1257,16 @@ public partial class ProgressWindow : Window
                 }
             }
         }
-        catch (Exception)
+        catch (OperationCanceledException)
         {
-
+            throw;
+        }
+        catch (Exception ex)
+        {
+            using (var writer = new StreamWriter(LogFilePath, true))
+            {
+                await writer.WriteLineAsync(DateTime.Now + "::  Folder : " + Node.Name + ", Error : " + ex.Message);
+            }
         }
     }
 
@@ -1271,8 +1291,11 @@ public partial class ProgressWindow : Window
                 // disk, and its own messages are uploaded below like an mbox file's.
                 if (Node.HasChildren && Node.Tag.ToString() == "folder")
                 {
-                    // This container folder is created without checking whether it already exists.
-                    folder = viewModel.Client.CreateFolder(Parent.Uri, NodeName);
+                    // An existing container folder is reused, so a repeated upload goes into it.
+                    if (!viewModel.Client.FolderExists(Parent.Uri, NodeName, out folder))
+                    {
+                        folder = viewModel.Client.CreateFolder(Parent.Uri, NodeName);
+                    }
                     using (var writer = new StreamWriter(LogFilePath, true))
                     {
                         await writer.WriteLineAsync(DateTime.Now + "::  Created Folder : " + NodeName);
@@ -1378,6 +1401,7 @@ public partial class ProgressWindow : Window
                         MailMessage message = new MailMessage();
                         foreach (var file in directory.EnumerateFiles())
                         {
+                            cts.Token.ThrowIfCancellationRequested();
                             try
                             {
                                 message = MailMessage.Load(file.FullName);
@@ -1386,6 +1410,7 @@ public partial class ProgressWindow : Window
                                 using (MemoryStream s = new MemoryStream())
                                 {
                                     message.Save(s, SaveOptions.DefaultMsg);
+                                    s.Position = 0;
                                     var appendMessage = MapiMessage.FromStream(s);
                                     if (((long)appendMessage.Flags & 1) == 1)
                                     {
@@ -1417,12 +1442,12 @@ public partial class ProgressWindow : Window
 
                     if (Node.Tag.ToString() == "mbox")
                     {
-                        var fileStream = new FileStream(Node.File, FileMode.Open, FileAccess.Read);
+                        using var fileStream = new FileStream(Node.File, FileMode.Open, FileAccess.Read);
                         var mboxReader = new MboxrdStorageReader(fileStream, false);
                         await Dispatcher.UIThread.InvokeAsync(() =>
                         {
                             viewModel.ProgressValue = 0;
-                            viewModel.ProgressMaximum = Node.Count > 20 ? 20 : Node.Count;
+                            viewModel.ProgressMaximum = (App.IsDemo && Node.Count > 20) ? 20 : Node.Count;
                             viewModel.ExportCompleted = "[ Exporting : MBOX into  ] " + index.ToString();
                         });
                         // The counter is reset so the trial limit and log indexes start again for
@@ -1431,6 +1456,7 @@ public partial class ProgressWindow : Window
                         var message = mboxReader.ReadNextMessage();
                         while (message != null)
                         {
+                            cts.Token.ThrowIfCancellationRequested();
                             if (App.IsDemo && MessageCount >= 20) break;
                             if (!viewModel.IsDateFilterChecked
                                 || (viewModel.StartDate.HasValue && (DateTimeOffset)message.Date.Date >= viewModel.StartDate.Value &&
@@ -1442,6 +1468,7 @@ public partial class ProgressWindow : Window
                                     using (MemoryStream s = new MemoryStream())
                                     {
                                         message.Save(s, SaveOptions.DefaultMsg);
+                                        s.Position = 0;
                                         var appendMessage = MapiMessage.FromStream(s);
                                         if (((long)appendMessage.Flags & 1) == 1)
                                         {
@@ -1490,9 +1517,16 @@ public partial class ProgressWindow : Window
                 }
             }
         }
-        catch (Exception)
+        catch (OperationCanceledException)
         {
-
+            throw;
+        }
+        catch (Exception ex)
+        {
+            using (var writer = new StreamWriter(LogFilePath, true))
+            {
+                await writer.WriteLineAsync(DateTime.Now + "::  Folder : " + Node.Name + ", Error : " + ex.Message);
+            }
         }
     }
 
@@ -1594,20 +1628,21 @@ public partial class ProgressWindow : Window
 
                 if (Node.Tag.ToString() == "mbox")
                 {
-                    var fileStream = new FileStream(Node.File, FileMode.Open, FileAccess.Read);
+                    using var fileStream = new FileStream(Node.File, FileMode.Open, FileAccess.Read);
                     var mboxReader = new MboxrdStorageReader(fileStream, false);
 
                     var count = Convert.ToInt32(Node.Count);
                     await Dispatcher.UIThread.InvokeAsync(() =>
                     {
                         viewModel.ProgressValue = 0;
-                        viewModel.ProgressMaximum = count > 20 ? 20 : count;
+                        viewModel.ProgressMaximum = (App.IsDemo && count > 20) ? 20 : count;
                         viewModel.ExportCompleted = "[ Exporting : MBOX into  ] " + index.ToString();
                     });
                     int MessageCount = 0;
                     var message = mboxReader.ReadNextMessage();
                     while (message != null)
                     {
+                        cts.Token.ThrowIfCancellationRequested();
                         if (App.IsDemo && MessageCount >= 20) break;
                         if (!viewModel.IsDateFilterChecked
                             || (viewModel.StartDate.HasValue && (DateTimeOffset)message.Date.Date >= viewModel.StartDate.Value &&
@@ -1619,6 +1654,7 @@ public partial class ProgressWindow : Window
                                 using (MemoryStream s = new MemoryStream())
                                 {
                                     message.Save(s, SaveOptions.DefaultMsg);
+                                    s.Position = 0;
                                     var appendMessage = MapiMessage.FromStream(s);
                                     if (((long)appendMessage.Flags & 1) == 1)
                                     {
@@ -1678,9 +1714,16 @@ public partial class ProgressWindow : Window
                 }
             }
         }
-        catch (Exception)
+        catch (OperationCanceledException)
         {
-
+            throw;
+        }
+        catch (Exception ex)
+        {
+            using (var writer = new StreamWriter(LogFilePath, true))
+            {
+                await writer.WriteLineAsync(DateTime.Now + "::  Folder : " + Node.Name + ", Error : " + ex.Message);
+            }
         }
     }
     /// <summary>
@@ -1709,19 +1752,20 @@ public partial class ProgressWindow : Window
 
                 if (Node.Tag.ToString() == "mbox")
                 {
-                    var fileStream = new FileStream(Node.File, FileMode.Open, FileAccess.Read);
+                    using var fileStream = new FileStream(Node.File, FileMode.Open, FileAccess.Read);
                     var mboxReader = new MboxrdStorageReader(fileStream, false);
                     var count = Convert.ToInt32(Node.Count);
                     await Dispatcher.UIThread.InvokeAsync(() =>
                     {
                         viewModel.ProgressValue = 0;
-                        viewModel.ProgressMaximum = count > 20 ? 20 : count;
+                        viewModel.ProgressMaximum = (App.IsDemo && count > 20) ? 20 : count;
                         viewModel.ExportCompleted = "[ Exporting : MBOX into  ] " + index.ToString();
                     });
                     int MessageCount = 0;
                     var message = mboxReader.ReadNextMessage();
                     while (message != null)
                     {
+                        cts.Token.ThrowIfCancellationRequested();
                         if (App.IsDemo && MessageCount >= 20) break;
                         if (!viewModel.IsDateFilterChecked
                             || (viewModel.StartDate.HasValue && (DateTimeOffset)message.Date.Date >= viewModel.StartDate.Value &&
@@ -1733,6 +1777,7 @@ public partial class ProgressWindow : Window
                                 using (MemoryStream s = new MemoryStream())
                                 {
                                     message.Save(s, SaveOptions.DefaultMsg);
+                                    s.Position = 0;
                                     var appendMessage = MapiMessage.FromStream(s);
                                     if (((long)appendMessage.Flags & 1) == 1)
                                     {
@@ -1795,9 +1840,16 @@ public partial class ProgressWindow : Window
                 }
             }
         }
-        catch (Exception)
+        catch (OperationCanceledException)
         {
-
+            throw;
+        }
+        catch (Exception ex)
+        {
+            using (var writer = new StreamWriter(LogFilePath, true))
+            {
+                await writer.WriteLineAsync(DateTime.Now + "::  Folder : " + Node.Name + ", Error : " + ex.Message);
+            }
         }
     }
     /// <summary>
@@ -1852,6 +1904,7 @@ public partial class ProgressWindow : Window
                         MailMessage message = new MailMessage();
                         foreach (var file in directory.EnumerateFiles())
                         {
+                            cts.Token.ThrowIfCancellationRequested();
                             try
                             {
                                 message = MailMessage.Load(file.FullName);
@@ -1860,6 +1913,7 @@ public partial class ProgressWindow : Window
                                 using (MemoryStream s = new MemoryStream())
                                 {
                                     message.Save(s, SaveOptions.DefaultMsg);
+                                    s.Position = 0;
                                     var appendMessage = MapiMessage.FromStream(s);
                                     if (((long)appendMessage.Flags & 1) == 1)
                                     {
@@ -1888,12 +1942,12 @@ public partial class ProgressWindow : Window
                     }
                     if (Node.Tag.ToString() == "mbox")
                     {
-                        var fileStream = new FileStream(Node.File, FileMode.Open, FileAccess.Read);
+                        using var fileStream = new FileStream(Node.File, FileMode.Open, FileAccess.Read);
                         var mboxReader = new MboxrdStorageReader(fileStream, false);
                         await Dispatcher.UIThread.InvokeAsync(() =>
                         {
                             viewModel.ProgressValue = 0;
-                            viewModel.ProgressMaximum = Node.Count > 20 ? 20 : Node.Count;
+                            viewModel.ProgressMaximum = (App.IsDemo && Node.Count > 20) ? 20 : Node.Count;
                             // Here the start text goes to the per-message line, which the first
                             // uploaded message then replaces.
                             viewModel.CurrentFolderName = "[ Exporting : MBOX into  ] " + index.ToString();
@@ -1902,6 +1956,7 @@ public partial class ProgressWindow : Window
                         var message = mboxReader.ReadNextMessage();
                         while (message != null)
                         {
+                            cts.Token.ThrowIfCancellationRequested();
                             if (App.IsDemo && MessageCount >= 20) break;
                             if (!viewModel.IsDateFilterChecked
                                 || (viewModel.StartDate.HasValue && (DateTimeOffset)message.Date.Date >= viewModel.StartDate.Value &&
@@ -1913,6 +1968,7 @@ public partial class ProgressWindow : Window
                                     using (MemoryStream s = new MemoryStream())
                                     {
                                         message.Save(s, SaveOptions.DefaultMsg);
+                                        s.Position = 0;
                                         var appendMessage = MapiMessage.FromStream(s);
                                         if (((long)appendMessage.Flags & 1) == 1)
                                         {
@@ -1960,8 +2016,16 @@ public partial class ProgressWindow : Window
                 }
             }
         }
-        catch (Exception)
+        catch (OperationCanceledException)
         {
+            throw;
+        }
+        catch (Exception ex)
+        {
+            using (var writer = new StreamWriter(LogFilePath, true))
+            {
+                await writer.WriteLineAsync(DateTime.Now + "::  Folder : " + Node.Name + ", Error : " + ex.Message);
+            }
         }
     }
     /// <summary>
@@ -1990,20 +2054,21 @@ public partial class ProgressWindow : Window
 
                 if (Node.Tag.ToString() == "mbox")
                 {
-                    var fileStream = new FileStream(Node.File, FileMode.Open, FileAccess.Read);
+                    using var fileStream = new FileStream(Node.File, FileMode.Open, FileAccess.Read);
                     var mboxReader = new MboxrdStorageReader(fileStream, false);
 
                     var count = Convert.ToInt32(Node.Count);
                     await Dispatcher.UIThread.InvokeAsync(() =>
                     {
                         viewModel.ProgressValue = 0;
-                        viewModel.ProgressMaximum = count > 20 ? 20 : count;
+                        viewModel.ProgressMaximum = (App.IsDemo && count > 20) ? 20 : count;
                         viewModel.ExportCompleted = "[ Exporting : MBOX into  ] " + index.ToString();
                     });
                     MessageCount = 0;
                     var message = mboxReader.ReadNextMessage();
                     while (message != null)
                     {
+                        cts.Token.ThrowIfCancellationRequested();
                         if (App.IsDemo && MessageCount >= 20) break;
                         if (!viewModel.IsDateFilterChecked
                             || (viewModel.StartDate.HasValue && (DateTimeOffset)message.Date.Date >= viewModel.StartDate.Value &&
@@ -2015,6 +2080,7 @@ public partial class ProgressWindow : Window
                                 using (MemoryStream s = new MemoryStream())
                                 {
                                     message.Save(s, SaveOptions.DefaultMsg);
+                                    s.Position = 0;
                                     var appendMessage = MapiMessage.FromStream(s);
                                     if (((long)appendMessage.Flags & 1) == 1)
                                     {
@@ -2077,9 +2143,16 @@ public partial class ProgressWindow : Window
                 }
             }
         }
-        catch (Exception)
+        catch (OperationCanceledException)
         {
-
+            throw;
+        }
+        catch (Exception ex)
+        {
+            using (var writer = new StreamWriter(LogFilePath, true))
+            {
+                await writer.WriteLineAsync(DateTime.Now + "::  Folder : " + Node.Name + ", Error : " + ex.Message);
+            }
         }
     }
     /// <summary>
@@ -2174,8 +2247,8 @@ public partial class ProgressWindow : Window
         }
         catch (Exception ex)
         {
-            // Unlike the folder export, any other failure here is kept in Error for the caller,
-            // and the window still closes.
+            // As in the folder export, any other failure is kept in Error for the caller, and
+            // the window still closes.
             Error = ex.ToString();
             Result = DialogResult.Error;
             using (var writer = new StreamWriter(LogFilePath, true))
@@ -2209,12 +2282,11 @@ public partial class ProgressWindow : Window
                 viewModel.ProgressMaximum = (App.IsDemo && viewModel.Messages.Count >= 20) ? 20 : viewModel.Messages.Count;
             }, DispatcherPriority.Background);
 
-            // One try block covers the whole loop, so the first failing message ends the export.
-            // Failed is then at most 1.
-            try
+            // Iterate through the search results (viewModel.Messages). Each message has its own
+            // try block, so a failing message is logged and the export goes on with the next.
+            foreach (var message in viewModel.Messages)
             {
-                // Iterate through the search results (viewModel.Messages)
-                foreach (var message in viewModel.Messages)
+                try
                 {
                     // Convert MailMessage to MapiMessage (required by ExportMessage)
                     var mapiMessage = MapiMessage.FromMailMessage(message);
@@ -2236,18 +2308,18 @@ public partial class ProgressWindow : Window
                         viewModel.ProgressValue++;
                     }, DispatcherPriority.Background);
                 }
-            }
-            catch (OperationCanceledException)
-            {
-                throw;
-            }
-            catch (Exception ex)
-            {
-                failed++;
-
-                using (var logWriter = new StreamWriter(LogFilePath, true))
+                catch (OperationCanceledException)
                 {
-                    await logWriter.WriteLineAsync(DateTime.Now + "::  File : , Error : " + ex.Message);
+                    throw;
+                }
+                catch (Exception ex)
+                {
+                    failed++;
+
+                    using (var logWriter = new StreamWriter(LogFilePath, true))
+                    {
+                        await logWriter.WriteLineAsync(DateTime.Now + "::  File : , Error : " + ex.Message);
+                    }
                 }
             }
 

@@ -87,6 +87,7 @@ namespace Aspose.Email.Clients.Exchange.WebService
         {
             GetFolderInfo(parentFolderUri);
             var uri = parentFolderUri + "/" + folderName;
+            if (Directory.Exists(PathOf(uri))) throw new InvalidOperationException("A folder with the specified name already exists.");
             Directory.CreateDirectory(PathOf(uri));
             return new ExchangeFolderInfo { Uri = uri };
         }

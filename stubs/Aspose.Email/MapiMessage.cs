@@ -33,8 +33,7 @@ namespace Aspose.Email.Mapi
         /// <summary>Reads a .msg file: its sender, recipients, subject, date, bodies, attachments and read flag.</summary>
         public static MapiMessage FromStream(Stream stream)
         {
-            // A .msg just written to a stream is read from the stream's start.
-            if (stream.CanSeek) stream.Position = 0;
+            // Read from the stream's current position on.
             var data = new MemoryStream();
             stream.CopyTo(data);
             var flags = MessageFlags(data);

@@ -43,16 +43,22 @@ public class ExchangeTests
     }
 
     [AvaloniaFact]
-    public async Task ThunderbirdTree_IntoNamedPrimaryFolder()
+    public async Task ThunderbirdTree_IntoNamedPrimaryFolderThenTwiceIntoRoot()
     {
         var user = "named-" + Guid.NewGuid().ToString("N");
-        await ExportTests.RunExport(await UploadViewModel(MailFixtures.ThunderbirdProfile(), "Thunderbird", user, true, "Imported"));
+        var profile = MailFixtures.ThunderbirdProfile();
+        await ExportTests.RunExport(await UploadViewModel(profile, "Thunderbird", user, true, "Imported"));
 
         Assert.Equal(20, Count(user, "primary/Imported/Local Folders/Inbox"));
         Assert.Equal(3, Count(user, "primary/Imported/Local Folders/Inbox/Projects"));
         Assert.Equal(4, Count(user, "primary/Imported/Local Folders/Archive"));
         Assert.Equal(20, Count(user, "primary/Imported/imap.example.com/INBOX"));
         Assert.Equal(0, Count(user, "primary/Inbox"));
+
+        // Into the mailbox's root twice: the second upload goes into the folders that the first made.
+        await ExportTests.RunExport(await UploadViewModel(profile, "Thunderbird", user, true, ""));
+        await ExportTests.RunExport(await UploadViewModel(profile, "Thunderbird", user, true, ""));
+        Assert.Equal(40, Count(user, "primary/Local Folders/Inbox"));
     }
 
     [AvaloniaFact]

@@ -115,6 +115,22 @@ public class ExportTests
     }
 
     [AvaloniaFact]
+    public async Task Files_SourceGoneAfterLoadingEndsWithError()
+    {
+        var nodes = await LoadTree(MailFixtures.MboxFolder(), "Mbox");
+        var sent = nodes[0].Nodes.Single(n => n.Name == "Sent");
+        sent.IsChecked = true;
+        File.Delete(sent.File);
+        var destination = MailFixtures.NewFolder();
+        var viewModel = new ExportProgressViewModel(nodes, "Mbox", false, "eml", destination, false, null, null, "Subject");
+
+        var window = await RunExport(viewModel);
+
+        Assert.Equal((Helpers.Enums.DialogResult.Error, false), (window.Result, viewModel.IsRunning));
+        Assert.Contains(Directory.GetFiles(Path.Combine(destination, "NordeLix"), "*.log"), log => File.ReadAllText(log).Contains("Sent.mbox"));
+    }
+
+    [AvaloniaFact]
     public async Task Abort_StopsARunningExport()
     {
         var nodes = await LoadTree(MailFixtures.MboxFolder(), "Mbox");
