@@ -30,7 +30,14 @@ public partial class SearchMailWindow : Window
             return;
         }
 
-        await viewModel.SearchCommand();
+        try
+        {
+            await viewModel.SearchCommand();
+        }
+        catch (Exception ex)
+        {
+            await MessageBox.ShowAsync(this, "Unable to search: " + ex.Message);
+        }
     }
 
     private async void ResultList_DoubleTapped(object? sender, TappedEventArgs e)

@@ -1,4 +1,6 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using LanvaTor.Models;
@@ -61,8 +63,8 @@ internal partial class ExportWindowViewModel : ViewModelBase
     public async void DestinationPathFolder()
     {
         var folderDialog = new OpenFolderDialog();
-        // The dialog is parented to a freshly created window rather than an open one.
-        var selectedPath = await folderDialog.ShowAsync(new Window());
+        // The dialog is owned by the program's main window, as the source folder picker is.
+        var selectedPath = await folderDialog.ShowAsync((Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow);
         // A cancelled or empty selection keeps the previous destination.
         if (!string.IsNullOrEmpty(selectedPath))
         {

@@ -96,7 +96,7 @@ namespace LanvaTor.ViewModels
             Dispatcher.UIThread.Post(() =>
             {
                 // This forces the UI to re-calculate the contrasting color
-                foreach (var msg in Messages)
+                foreach (var msg in FilteredMessages)
                 {
                     msg.RandomColor = ColorMapper.GetColorForEmail(msg.SenderEmail);
                 }
@@ -150,6 +150,8 @@ namespace LanvaTor.ViewModels
         [RelayCommand]
         public async Task LoadMoreCommand(object sender)
         {
+            // A load that a newer filter edit replaces stops at its next message.
+            var filterToken = debounceTokenSource?.Token ?? CancellationToken.None;
             try
             {
                 IsLoading = true;
@@ -165,6 +167,7 @@ namespace LanvaTor.ViewModels
                     int count = 0;
                     foreach (var item in fs)
                     {
+                        if (filterToken.IsCancellationRequested) break;
                         try
                         {
                             Aspose.Email.MailMessage message = Aspose.Email.MailMessage.Load(item.FullName, new EmlLoadOptions());
@@ -198,8 +201,9 @@ namespace LanvaTor.ViewModels
                         }
                         catch (Exception ex)
                         {
-                            // A file that fails to parse is skipped without advancing LoadIndex,
-                            // so on the next page the same file is reached again by the skip.
+                            // A file that fails to parse still advances LoadIndex, so the next
+                            // page's skip starts after it and no shown message is added again.
+                            LoadIndex++;
                             continue;
                         }
                     }
@@ -210,7 +214,7 @@ namespace LanvaTor.ViewModels
                     {
                         int count = 0;
                         Aspose.Email.MailMessage message = Mbox.ReadNextMessage();
-                        while (message is not null)
+                        while (message is not null && !filterToken.IsCancellationRequested)
                         {
                             try
                             {

@@ -117,10 +117,13 @@ namespace LanvaTor.ViewModels
             {
 
             }
-            // Reached after a completed or stopped search alike, so the loading state is always
-            // cleared and the final count replaces the progress text.
-            IsLoading = false;
-            ItemsCount = $"{FilteredMessages.Count} Messages Found.";
+            finally
+            {
+                // Reached after a completed, stopped or failed search alike, so the loading state
+                // is always cleared and the final count replaces the progress text.
+                IsLoading = false;
+                ItemsCount = $"{FilteredMessages.Count} Messages Found.";
+            }
         }
 
         /// <summary>
@@ -146,6 +149,8 @@ namespace LanvaTor.ViewModels
 
                         foreach (var fileInfo in directoryInfo.EnumerateFiles())
                         {
+                            // Checked once per file, so Stop takes effect between files.
+                            token.ThrowIfCancellationRequested();
                             MailMessage message = MailMessage.Load(fileInfo.FullName, new EmlLoadOptions());
                             // count is increased only after the check, so the text shows messages
                             // already scanned: the first message of a 40-message folder shows
@@ -273,21 +278,21 @@ namespace LanvaTor.ViewModels
 
             if (!string.IsNullOrEmpty(From))
             {
-                // Several senders can be separated by ';', for example "alice;bob". A message
-                // passes if its sender address contains any of them, ignoring case.
-                var addresses = From.Trim(';', ' ').Split(';');
+                // Several senders can be separated by ';', for example "alice; bob", each trimmed.
+                // A message passes if its sender address contains any of them, ignoring case.
+                var addresses = From.Trim(';', ' ').Split(';', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
                 match &= addresses.Any(addr => message.From.Address.Contains(addr, StringComparison.OrdinalIgnoreCase));
             }
             if (!string.IsNullOrEmpty(To))
             {
-                var addresses = To.Trim(';', ' ').Split(';');
+                var addresses = To.Trim(';', ' ').Split(';', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
                 match &= addresses.Any(addr => message.To.Any(r => r.Address.Contains(addr, StringComparison.OrdinalIgnoreCase)));
             }
             if (!string.IsNullOrEmpty(HasWords))
             {
                 // Words are separated by commas, and the body must contain at least one of them,
                 // ignoring case.
-                var words = HasWords.Trim([',', ' ', ';']).Split(',');
+                var words = HasWords.Trim([',', ' ', ';']).Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
                 match &= words.Any(word => message.Body.Contains(word, StringComparison.OrdinalIgnoreCase));
             }
             if (!string.IsNullOrWhiteSpace(Subject))
@@ -298,15 +303,16 @@ namespace LanvaTor.ViewModels
             {
                 match &= message.Attachments.Count > 0;
             }
-            // The date range applies only when both dates are set; both ends are inclusive, and
-            // each picker value is compared by its clock time with the offset removed.
+            // The date range applies only when both dates are set; both ends are inclusive: the
+            // end day counts whole, up to the start of the day after it. Each picker value is
+            // taken by its clock time with the offset removed.
             if (StartDate.HasValue)
             {
                 if (EndDate.HasValue)
                 {
                     var start = StartDate.Value.DateTime;
-                    var end = EndDate.Value.DateTime;
-                    match &= message.Date >= start && message.Date <= end;
+                    var end = EndDate.Value.DateTime.Date.AddDays(1);
+                    match &= message.Date >= start && message.Date < end;
                 }
             }
 

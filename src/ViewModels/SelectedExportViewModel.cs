@@ -1,7 +1,9 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using LanvaTor.Helpers;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Platform.Storage;
 using Aspose.Email;
 using Aspose.Email.Mapi;
@@ -60,7 +62,7 @@ namespace LanvaTor.ViewModels
         public async void DestinationPathFolder()
         {
             var dialog = new OpenFolderDialog();
-            var result = await dialog.ShowAsync(new Window());
+            var result = await dialog.ShowAsync((Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow);
             // A cancelled dialog yields null or empty, which leaves the previous destination in
             // place.
             if (!string.IsNullOrEmpty(result))

@@ -203,6 +203,8 @@ public partial class MainView : UserControl
                         // Attachments are loaded by entry id from the selected folder node, so
                         // they depend on SelectedNode still matching the list being shown.
                         var attachments = await MBOXHelper.FetchAttachmentsAsync(mailViewModel.SelectedNode, message.EntryId );
+                        // A fetch that ends after another message was selected adds nothing.
+                        if (ListView.SelectedItem != message) return;
 
                         foreach (var item in attachments)
                         {

@@ -103,6 +103,23 @@ public class MainViewTests
         Assert.Equal(("", false), (model.FilterText, model.IsHasAttachmentsChecked));
     }
 
+    [AvaloniaFact]
+    public async Task Maildir_FilesThatFailToParseDoNotRepeatMessagesOnTheNextPage()
+    {
+        var cur = Directory.CreateDirectory(Path.Combine(MailFixtures.NewFolder(), "cur")).FullName;
+        for (var i = 0; i < 20; i++)
+        {
+            MailFixtures.Message("Maildir", i).WriteTo(Path.Combine(cur, $"{i}.eml"));
+            File.WriteAllText(Path.Combine(cur, $"empty{i}.eml"), "");
+        }
+        var model = new MainViewModel(new LanvaTor.Services.SettingsService()) { LoadType = "Thunderbird", SelectedNode = new TreeNode("Maildir", "cur", cur, "FolderRegular") };
+
+        await model.LoadMoreCommand(null);
+        await model.LoadMoreCommand(null);
+
+        Assert.Equal(Enumerable.Range(0, 20).Select(i => $"Maildir message {i}").Order(), model.FilteredMessages.Select(m => m.Subject).Order());
+    }
+
     [Fact]
     public void DarkTheme_RecoloursTextButNotDarkBackgrounds()
     {

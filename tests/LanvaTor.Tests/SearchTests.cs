@@ -31,6 +31,7 @@ public class SearchTests
         Assert.Equal(13, bySender.FilteredMessages.Count);
         Assert.Equal("13 Messages Found.", bySender.ItemsCount);
         Assert.All(bySender.FilteredMessages, m => Assert.Equal("bob@example.org", m.Message.From.Address));
+        Assert.Equal(13, (await SearchAll(s => s.From = "nobody@example.com; bob@")).FilteredMessages.Count);
 
         Assert.Equal(new[] { "Sent message 0", "Sent message 1", "Sent message 2" }, Subjects(await SearchAll(s => s.Subject = "sent MESSAGE")));
         Assert.Equal(new[] { "Inbox message 21" }, Subjects(await SearchAll(s => s.HasWords = "word21, nothing")));
@@ -42,9 +43,30 @@ public class SearchTests
         var inRange = await SearchAll(s => { s.StartDate = new DateTimeOffset(2024, 1, 2, 0, 0, 0, TimeSpan.Zero); s.EndDate = new DateTimeOffset(2024, 1, 3, 23, 59, 0, TimeSpan.Zero); });
         Assert.Equal(new[] { "Archive message 1", "Inbox message 1", "Inbox message 2", "Sent message 1", "Sent message 2" }, Subjects(inRange));
 
+        // A day picked as both start and end keeps that whole day.
+        Assert.Equal(new[] { "Inbox message 2", "Sent message 2" }, Subjects(await SearchAll(s => s.StartDate = s.EndDate = new DateTimeOffset(2024, 1, 3, 0, 0, 0, TimeSpan.Zero))));
+
         inRange.ClearFilterCommand();
         Assert.Empty(inRange.FilteredMessages);
         Assert.Null(inRange.StartDate);
+    }
+
+    [AvaloniaFact]
+    public async Task SearchWindow_MissingMailboxFileIsReported()
+    {
+        var nodes = await ExportTests.LoadTree(MailFixtures.MboxFolder(), "Mbox");
+        nodes[0].IsChecked = true;
+        File.Delete(nodes[0].Nodes.Single(n => n.Name == "Sent").File);
+        var search = new SearchMailViewModel(nodes, "Mbox", new EmailColorMapper());
+        var owner = TestApp.MainWindow;
+        owner.Show();
+        var window = new SearchMailWindow { DataContext = search };
+        _ = window.ShowDialog(owner);
+
+        Assert.StartsWith("Unable to search: ", await TestApp.MessageAfterClick(window, "Search"));
+        Assert.False(search.IsLoading);
+        Assert.EndsWith(" Messages Found.", search.ItemsCount);
+        window.Close();
     }
 
     [AvaloniaFact]
