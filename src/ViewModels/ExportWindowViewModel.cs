@@ -1,6 +1,4 @@
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using LanvaTor.Models;
@@ -64,7 +62,7 @@ internal partial class ExportWindowViewModel : ViewModelBase
     {
         var folderDialog = new OpenFolderDialog();
         // The dialog is owned by the program's main window, as the source folder picker is.
-        var selectedPath = await folderDialog.ShowAsync((Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow);
+        var selectedPath = await folderDialog.ShowAsync(App.TopLevel as Window);
         // A cancelled or empty selection keeps the previous destination.
         if (!string.IsNullOrEmpty(selectedPath))
         {

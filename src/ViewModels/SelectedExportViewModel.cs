@@ -1,9 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using LanvaTor.Helpers;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Platform.Storage;
 using Aspose.Email;
 using Aspose.Email.Mapi;
@@ -62,7 +60,7 @@ namespace LanvaTor.ViewModels
         public async void DestinationPathFolder()
         {
             var dialog = new OpenFolderDialog();
-            var result = await dialog.ShowAsync((Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow);
+            var result = await dialog.ShowAsync(App.TopLevel as Window);
             // A cancelled dialog yields null or empty, which leaves the previous destination in
             // place.
             if (!string.IsNullOrEmpty(result))
